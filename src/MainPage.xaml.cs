@@ -59,6 +59,12 @@ namespace MetroStoreUWP
             };
         }
 
+        private void FirstLoadCompleted(WebView sender, WebViewNavigationCompletedEventArgs args)
+        {
+            loadingScreen.Visibility = Visibility.Collapsed;
+            webView.NavigationCompleted -= FirstLoadCompleted;
+        }
+
         private void About_Click(object sender, RoutedEventArgs e)
         {
             webView.Stop();
