@@ -371,6 +371,9 @@ namespace MetroStoreUWP
                 if (file == null)
                 {
                     downloadStatus.Text = "Download cancelled";
+                    DownloadManagerPage.IsDownloading = false;
+                    DownloadManagerPage.LastStatus = "Download cancelled";
+                    DownloadManagerPage.LastProgress = 0;
                     return;
                 }
                 lastDownloadedFile = file;
