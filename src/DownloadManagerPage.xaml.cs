@@ -47,7 +47,7 @@ namespace MetroStoreUWP
         {
             InitializeComponent();
 
-            OpenFileBtn.IsEnabled = false;
+            OpenFileBtn.IsEnabled = LastFile != null && !IsDownloading;
             OnProgressChanged += UpdateUI;
             OnDownloadFinished += DownloadFinished;
             
@@ -61,8 +61,15 @@ namespace MetroStoreUWP
             // rather than LastFileName.
             LoadData();
 
-            progressHandler = (progress, status) =>
+            progressHandler = async (progress, status) =>
             {
+                // Off the UI thread the same handler is queued on this page's dispatcher.
+                if (!Dispatcher.HasThreadAccess)
+                {
+                    await Dispatcher.RunAsync(CoreDispatcherPriority.Normal, () => progressHandler(progress, status));
+                    return;
+                }
+
                 DownloadProgress.Value = progress;
             
                 CancelBtn.Visibility = IsDownloading ? Visibility.Visible : Visibility.Collapsed;

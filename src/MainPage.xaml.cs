@@ -363,7 +363,7 @@ namespace MetroStoreUWP
                 }
                 else
                 {
-                    savePicker.FileTypeChoices.Add("All Files", new List<string>() { ext });
+                    savePicker.FileTypeChoices.Add("All Files", new List<string>() { ext == "" ? "." : ext });
                 }
 
                 StorageFile file = await savePicker.PickSaveFileAsync();
@@ -374,6 +374,9 @@ namespace MetroStoreUWP
                     DownloadManagerPage.IsDownloading = false;
                     DownloadManagerPage.LastStatus = "Download cancelled";
                     DownloadManagerPage.LastProgress = 0;
+                    DownloadManagerPage.CurrentFileName = null;
+                    DownloadManagerPage.LastFileName = null;
+                    cancelDownloadBtn.Visibility = Visibility.Collapsed;
                     return;
                 }
                 lastDownloadedFile = file;
@@ -385,10 +388,20 @@ namespace MetroStoreUWP
 
                 await HandleDownloadAsync(currentDownload);
             }
+            catch (OperationCanceledException)
+            {
+                // CancelDownload has already reset the state.
+            }
             catch
             {
                 downloadStatus.Text = "Download failed";
                 cancelDownloadBtn.Visibility = Visibility.Visible;
+                DownloadManagerPage.IsDownloading = false;
+                DownloadManagerPage.LastStatus = "Download failed";
+
+                DownloadManagerPage.OnProgressChanged?.Invoke(
+                    DownloadManagerPage.LastProgress,
+                    "Download failed");
             }
         }
 
@@ -428,7 +441,9 @@ namespace MetroStoreUWP
             await Task.Delay(2000);
             await SendCommentToFirebase();
 
-            await webView.InvokeScriptAsync("eval", new[]{@"
+            try
+            {
+                await webView.InvokeScriptAsync("eval", new[]{@"
         document.addEventListener('click', function(e) {
             if (e.target && e.target.id === 'sendBtn') {
 
@@ -448,6 +463,8 @@ namespace MetroStoreUWP
             }
         });
         "});
+            }
+            catch { }
         }
 
         private async Task SendCommentToFirebase()
