@@ -471,11 +471,9 @@ namespace MetroStoreUWP
         {
             try
             {
-                var nameResult = await webView.InvokeScriptAsync("eval", new[] { "localStorage.getItem('comment_name');" });
-                string name = nameResult;
+                string name = await webView.InvokeScriptAsync("eval", new[] { "localStorage.getItem('comment_name');" });
 
-                var textResult = await webView.InvokeScriptAsync("eval", new[] { "localStorage.getItem('comment_text');" });
-                string text = textResult;
+                string text = await webView.InvokeScriptAsync("eval", new[] { "localStorage.getItem('comment_text');" });
 
                 System.Diagnostics.Debug.WriteLine(name);
                 System.Diagnostics.Debug.WriteLine(text);
