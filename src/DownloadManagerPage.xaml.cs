@@ -195,8 +195,7 @@ namespace MetroStoreUWP
                 {
                     FileNameText.Text = string.IsNullOrEmpty(CurrentFileName) ? "No file" : CurrentFileName;
                     StatusText.Text = "Download finished ✅";
-                    // 100 is the ProgressBar's Maximum, so this fills the bar.
-                    DownloadProgress.Value = 100;
+                    DownloadProgress.Value = DownloadProgress.Maximum;
                     
                     LastFile = file;
                     OpenFileBtn.IsEnabled = true;
